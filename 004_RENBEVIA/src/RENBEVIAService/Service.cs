@@ -46,7 +46,14 @@ namespace RENBEVIAService
             {
                 command.WriteToLog("Service starting", string.Empty);
 
-                RequestAdditionalTime(60000);
+                try
+                {
+                    RequestAdditionalTime(60000);
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono's ServiceBase has no service control manager to ask.
+                }
 
                 if (workerThread == null || (workerThread.ThreadState & (ThreadState.Unstarted | ThreadState.Stopped)) != 0)
                 {
@@ -84,7 +91,7 @@ namespace RENBEVIAService
             try
             {
                 string appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-                appDir = appDir.Replace(@"file:\", "");
+                appDir = appDir.Replace(@"file:\", "").Replace(@"file:", "");
 
                 string tempConfigFile = Path.Combine(appDir, "setup.config");
                 moduleName = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();

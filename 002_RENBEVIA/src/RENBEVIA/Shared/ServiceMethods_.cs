@@ -2,12 +2,10 @@ using System;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Threading;
-using RENBEVIA.ServiceAccess.Proxy;
 using System.ServiceModel;
 using System.Reflection;
 using System.ServiceModel.Security;
 using System.Windows.Forms;
-using RENBEVIA.Language;
 namespace RENBEVIA.Shared
 {
     /// <summary>

@@ -419,7 +419,7 @@ namespace RENBEVIA.Shared
                                 }
                                 else
                                 {
-                                    if (serviceMode.Equals((int)RENBEVIACommand.ServiceMode.Bridge))
+                                    if (serviceMode.Equals((int)ServiceModeType.BYF))
                                     {
                                         CpuAutomaticControl = false;
                                     }
@@ -666,7 +666,7 @@ namespace RENBEVIA.Shared
                                 }
                                 else
                                 {
-                                    if (serviceMode.Equals((int)RENBEVIACommand.ServiceMode.Bridge))
+                                    if (serviceMode.Equals((int)ServiceModeType.BYF))
                                     {
                                         CpuAutomaticControl = false;
                                     }

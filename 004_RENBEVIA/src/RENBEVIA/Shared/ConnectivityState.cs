@@ -80,4 +80,23 @@ namespace RENBEVIA.Shared
         /// </summary>
         public const int ENABLED = 30;
 	}   
+
+    /// <summary>
+    /// What Command.CheckConnectivity returns, under the numbers of ConnectivityState.
+    /// </summary>
+    public enum CONNECTIVITY_POLICY_RESULTS
+    {
+        TEMPDISABLE_POLICY_NETWORK_NOT_DETECTED = ConnectivityState.NO_NETWORK,
+        TEMPDISABLE_POLICY_CAPTIVE_PORTAL_NOT_DETECTED = ConnectivityState.NO_NETWORK_80,
+        TEMPDISABLE_POLICY_LOGIN_REQUIRED = ConnectivityState.CAPTIVE_PORTAL,
+        TEMPDISABLE_POLICY_SYNC_FAILURE = ConnectivityState.FAILING_OPEN,
+        FAILCLOSE_POLICY_SYNC_ONLY = ConnectivityState.FAILING_CLOSED,
+        UPSTREAM_NEXTHOP_FOUND = ConnectivityState.DISABLED_INLINE,
+        FAILCLOSE_POLICY_RENBEVIA_DISABLED = ConnectivityState.DISABLED_CM,
+        TEMPDISABLE_POLICY_RENBEVIA_NOT_ACTIVATED = ConnectivityState.ENABLED_DISABLED_CM,
+        SUCCESS_FALLBACK_USED = ConnectivityState.CHANGED_SETTINGS,
+        TEMPDISABLE_POLICY_SYNC_FAILED = ConnectivityState.DISABLED_INLINE_SYNC_FAILED,
+        FAILCLOSE_POLICY_SYNC_FAILURE = ConnectivityState.ENABLED_SYNC_FAILED,
+        FAILCLOSE_POLICY = ConnectivityState.ENABLED
+    }
 }

@@ -78,7 +78,14 @@ namespace RENBEVIA.Shared
         /// </summary>
         Forward80and443,
         DoNotFilter,
-        Block
+        Block,
+        AskUser
+    }
+    //**********************************************************************
+    public enum DebugModeType
+    {
+        Off = 0,
+        On = 1
     }
     /// <summary>
     /// These are plain ints rather than an enum, so any int can be passed as serviceMode.
