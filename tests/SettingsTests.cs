@@ -27,14 +27,7 @@ namespace RENBEVIA.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), "RENBEVIA_SettingsTests.ini");
             Settings settings = new Settings(Text);
-            try
-            {
-                settings.Save(path);
-            }
-            catch (Exception e) when (e.Message.StartsWith("proxy:"))
-            {
-                // The redirector is not there; the file is written before its tables are.
-            }
+            settings.Save(path);
 
             string stored = File.ReadAllText(path);
             Assert.DoesNotContain("SettingsVersion", stored);
