@@ -35,6 +35,17 @@ namespace RENBEVIA.Tests
             return SettingsManager.GetInstance().GetSettings();
         }
 
+        /// <summary>
+        /// Sets the timeouts of the test page requests, which the settings read from the registry;
+        /// 0 gives back the defaults.
+        /// </summary>
+        public static void Timeouts(int testPage1, int testPage2)
+        {
+            ModifyRegistry registry = new ModifyRegistry();
+            registry.Write("TP1_Connection_TimeOut", testPage1.ToString());
+            registry.Write("Connection_TimeOut", testPage2.ToString());
+        }
+
         public static string Redirector()
         {
             return File.ReadAllText(RedirectorFile).Replace("\r", "");
