@@ -7,18 +7,22 @@ One port plays them all:
 - CONNECT is answered by tunnelling into its own TLS endpoint, and a TLS handshake sent straight to
   the port is taken the same way; behind TLS it serves the cloud sync
   (/api/renbevia.php?action=sync) and the on-site sync (/wsaconfigsync) with the settings text of
-  the --settings file, read at each request, or with the central-management-off answer.
+  the --settings file, read at each request, or with the central-management-off answer, and the
+  update feed (update_bwfs.xml, update_wsg.xml) built from --update-version and --installer;
+- the installer download, over plain HTTP at /files/NAME and /files/mu/NAME (the major upgrade's).
 Every request is logged with the x-* headers it carried.
 
     python3 stubs/vendor_servers.py PORT --cert stubs/lib/server.pem --key stubs/lib/server.key [options]
 """
 import argparse
 import http.server
+import os
 import socket
 import ssl
 import sys
 import time
 from urllib.parse import parse_qs, urlsplit
+from xml.sax.saxutils import escape, quoteattr
 
 TEST_PAGE_HOSTS = {"servicetest.flex.obsavio.com", "servicetest.vendor.example", "servicetext.vendor.example"}
 CENTRAL_MANAGEMENT_OFF = "CentralManagement=0"
@@ -47,12 +51,12 @@ class Handler(http.server.BaseHTTPRequestHandler):
         headers = " ".join("%s=%s" % (k.lower(), v) for k, v in self.headers.items() if k.lower().startswith("x-"))
         print("%s %s %s" % (self.command, self.path, headers), file=self.server.log, flush=True)
 
-    def answer(self, status, body, headers=()):
-        data = body.encode("utf-8")
+    def answer(self, status, body, headers=(), content_type=None):
+        data = body if isinstance(body, bytes) else body.encode("utf-8")
         self.send_response(status)
         for name, value in headers:
             self.send_header(name, value)
-        self.send_header("Content-Type", "text/html" if body.startswith("<") else "text/plain")
+        self.send_header("Content-Type", content_type or ("text/html" if body.startswith("<") else "text/plain"))
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
         self.wfile.write(data)
@@ -81,8 +85,24 @@ class Handler(http.server.BaseHTTPRequestHandler):
             else:
                 with open(options.settings, encoding="utf-8") as f:
                     self.answer(200, f.read())
+        elif url.path.endswith(("/update_bwfs.xml", "/update_wsg.xml")) and options.update_version:
+            self.answer(200, self.update_feed(), content_type="text/xml")
+        elif options.installer and url.path in ("/files/" + options.installer_name, "/files/mu/" + options.installer_name):
+            with open(options.installer, "rb") as f:
+                self.answer(200, f.read(), content_type="application/octet-stream")
         else:
             self.answer(404, "<html><body>Not found: %s</body></html>" % self.path)
+
+    def update_feed(self):
+        options = self.server.options
+        general = "<version>%s</version>" % escape(options.update_version)
+        if options.major_upgrade_version:
+            general += "<majorupgradeversion>%s</majorupgradeversion><majorupgradecandidate>%s</majorupgradecandidate>" % (
+                escape(options.major_upgrade_version), escape(options.major_upgrade_candidate or ""))
+        files = "http://127.0.0.1:%d/files" % self.server.server_address[1]
+        locations = "<location>%s</location><locationmu>%s/mu</locationmu>" % (files, files)
+        return "<updateinfo><general>%s</general><files><file name=%s><action><x64>%s</x64><x86>%s</x86></action></file></files></updateinfo>" % (
+            general, quoteattr(options.installer_name or ""), locations, locations)
 
 
 def main():
@@ -96,8 +116,15 @@ def main():
     parser.add_argument("--via", help="Via header of the test page (an upstream proxy)")
     parser.add_argument("--delay", type=int, default=0, help="milliseconds before the test page answers")
     parser.add_argument("--status", type=int, default=200, help="HTTP status of the test page")
+    parser.add_argument("--update-version", help="version the update feed offers")
+    parser.add_argument("--major-upgrade-version", help="majorupgradeversion of the update feed")
+    parser.add_argument("--major-upgrade-candidate", help="majorupgradecandidate of the update feed")
+    parser.add_argument("--installer", help="installer file the update feed offers for download")
+    parser.add_argument("--installer-name", help="file name the feed gives it (default: the file's own)")
     parser.add_argument("--log", help="file the requests are logged to (default: standard output)")
     options = parser.parse_args()
+    if options.installer and not options.installer_name:
+        options.installer_name = os.path.basename(options.installer)
 
     server = Server(("127.0.0.1", options.port), Handler)
     server.options = options

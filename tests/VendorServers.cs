@@ -23,6 +23,7 @@ namespace RENBEVIA.Tests
         static VendorServers()
         {
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ProxyPort);
+            Environment.SetEnvironmentVariable("RENBEVIA_WINTRUST_CAFILE", Path.Combine(Stubs, "lib", "ca.pem"));
             File.Delete(Log);
         }
 

@@ -504,6 +504,7 @@ namespace RENBEVIAService
 
                 System.Version version = new System.Version(sActualVersion);
                 System.Version installedVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                bIsMajorUpgrade = false;
                 switch (version.CompareTo(installedVersion))
                 {
                     case 0:
