@@ -9,8 +9,9 @@
  * from it; other calls fail before a good Initialize. The enable flag and the tables are kept for
  * the whole process, as the redirector's own service keeps them; DataController.Save writes the
  * flag and every committed table to the file that RENBEVIA_REDIRECTOR_FILE names (nothing is
- * written when it is unset). WatchDog Start/Stop succeed and track running; WFPController reports
- * whether WFP is installed.
+ * written when it is unset). WatchDog Start/Stop succeed and track running; WFPController installs
+ * and removes WFP and registers and removes the LSP, keeping those states, and reports whether WFP
+ * is installed.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -76,6 +77,7 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int enabled = 0;
 static int watchdog_running = 0;
 static int wfp_installed = 0;
+static int lsp_registered[2] = { 0, 0 };
 static table tables[TABLE_COUNT];
 
 static int same_guid(const GUID *a, const GUID *b)
@@ -373,6 +375,30 @@ static HRESULT WFP_IsWFPInstalled(object *self, int32_t *result)
     return S_OK;
 }
 
+static HRESULT WFP_InstallWFP(object *self)
+{
+    wfp_installed = 1;
+    return S_OK;
+}
+
+static HRESULT WFP_UninstallWFP(object *self)
+{
+    wfp_installed = 0;
+    return S_OK;
+}
+
+static HRESULT WFP_RegisterLSP(object *self, int32_t x64)
+{
+    lsp_registered[x64 ? 1 : 0] = 1;
+    return S_OK;
+}
+
+static HRESULT WFP_RemoveLSP(object *self, int32_t x64)
+{
+    lsp_registered[x64 ? 1 : 0] = 0;
+    return S_OK;
+}
+
 static const void *controller_vtbl[] = {
     Unknown_QueryInterface, Unknown_AddRef, Unknown_Release,
     GetSeed, Initialize, Controller_SetEnable, Controller_IsEnabled, Controller_GetTable,
@@ -388,7 +414,7 @@ static const void *watchdog_vtbl[] = {
 };
 static const void *wfp_vtbl[] = {
     Unknown_QueryInterface, Unknown_AddRef, Unknown_Release,
-    WFP_IsWFPInstalled
+    WFP_IsWFPInstalled, WFP_InstallWFP, WFP_UninstallWFP, WFP_RegisterLSP, WFP_RemoveLSP
 };
 
 static HRESULT Unknown_QueryInterface(object *self, const GUID *riid, void **out)

@@ -245,7 +245,7 @@ namespace RENBEVIAService
                     NetNamedPipeBinding netPipeBindings = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
                     netPipeBindings.Security.Transport.ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign;
 
-                    Uri uri = new Uri("net.pipe://127.0.0.1/BarracudaRENBEVIA/");
+                    Uri uri = new Uri("net.pipe://127.0.0.1/SelraLio/");
                     host = new ServiceHost(typeof(Command), new Uri[] { uri });
                     host.Authorization.PrincipalPermissionMode = System.ServiceModel.Description.PrincipalPermissionMode.UseWindowsGroups;
                     host.Authorization.ServiceAuthorizationManager = new SvcAuthorizationMgr();

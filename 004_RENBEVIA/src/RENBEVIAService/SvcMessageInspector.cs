@@ -37,7 +37,7 @@ namespace RENBEVIAService
 
         private string getToken()
         {
-            return "{00000000-0000-0000-0000-000000000000}";
+            return "{TOKEN-ID-PLACEHOLDER}";
         }
 
     }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using Microsoft.Win32;
@@ -34,6 +35,14 @@ namespace RENBEVIA.Shared
         public static string SettingsFile
         {
             get { return Path.Combine(SettingsPath, "RENBEVIA.ini"); }
+        }
+
+        /// <summary>
+        /// Written by the settings tool when a sync failed; the monitor watches the .sig files here.
+        /// </summary>
+        public static string SignalOOBFileConfig
+        {
+            get { return Path.Combine(SettingsPath, "OOBConfig.sig"); }
         }
 
         /// <summary>
@@ -227,6 +236,63 @@ namespace RENBEVIA.Shared
                     sb.Append(b.ToString("x2"));
                 return sb.ToString();
             }
+        }
+
+        public static bool IsAdministrator()
+        {
+            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        /// <summary>
+        /// Starts the updater beside the running program; mode is "MU" when the user asked for the
+        /// check, "AU" for the automatic one.
+        /// </summary>
+        public static void LaunchUpdater(string mode)
+        {
+            Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updater.exe"), mode);
+        }
+
+        private static PCProxyLib.WFPController GetWFPController()
+        {
+            return (PCProxyLib.WFPController)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("AE91F9CE-0900-4E2A-B673-F3F6E4FC54D9")));
+        }
+
+        public static void InstallWFP()
+        {
+            GetWFPController().InstallWFP();
+        }
+
+        public static void UninstallWFP()
+        {
+            GetWFPController().UninstallWFP();
+        }
+
+        public static void RegisterLSP()
+        {
+            GetWFPController().RegisterLSP(0);
+        }
+
+        public static void RegisterLSP64()
+        {
+            GetWFPController().RegisterLSP(1);
+        }
+
+        public static void RemoveLSP()
+        {
+            GetWFPController().RemoveLSP(0);
+        }
+
+        public static void RemoveLSP64()
+        {
+            GetWFPController().RemoveLSP(1);
+        }
+
+        /// <summary>
+        /// Above 0 when the WFP driver is installed.
+        /// </summary>
+        public static int GetWFPInstallationState()
+        {
+            return GetWFPController().IsWFPInstalled();
         }
     }
 }
