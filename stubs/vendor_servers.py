@@ -9,7 +9,9 @@ One port plays them all:
   (/api/renbevia.php?action=sync) and the on-site sync (/wsaconfigsync) with the settings text of
   the --settings file, read at each request, or with the central-management-off answer, and the
   update feed (update_bwfs.xml, update_wsg.xml) built from --update-version and --installer;
-- the installer download, over plain HTTP at /files/NAME and /files/mu/NAME (the major upgrade's).
+- the installer download, over plain HTTP at /files/NAME and /files/mu/NAME (the major upgrade's);
+- behind TLS too, the statistics collector: a POST to /collect is logged with its form body and
+  answered 200 when it carries v, tid, cid and t, else 400.
 Every request is logged with the x-* headers it carried.
 
     python3 stubs/vendor_servers.py PORT --cert stubs/lib/server.pem --key stubs/lib/server.key [options]
@@ -92,6 +94,16 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 self.answer(200, f.read(), content_type="application/octet-stream")
         else:
             self.answer(404, "<html><body>Not found: %s</body></html>" % self.path)
+
+    def do_POST(self):
+        self.log_request_headers()
+        body = self.rfile.read(int(self.headers.get("Content-Length", 0))).decode("utf-8", "replace")
+        print("  %s" % body, file=self.server.log, flush=True)
+        fields = parse_qs(body)
+        if urlsplit(self.path).path == "/collect" and all(fields.get(k) for k in ("v", "tid", "cid", "t")):
+            self.answer(200, "")
+        else:
+            self.answer(400, "<html><body>Bad request: %s</body></html>" % self.path)
 
     def update_feed(self):
         options = self.server.options

@@ -124,7 +124,7 @@ namespace RENBEVIAMonitor
         /// </summary>
         private void cms_Opening(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (settings.ServiceMode == (int)ServiceModeType.Inline)
+            if (settings.ServiceMode == (int)ServiceModeType.BYF)
             {
                 changeServiceHostToolStripMenuItem.Visible = false;
                 rankServiceHostsToolStripMenuItem.Enabled = false;
@@ -269,7 +269,7 @@ namespace RENBEVIAMonitor
 
               
 
-            if (settings.ServiceMode == (int)ServiceModeType.Connector)
+            if (settings.ServiceMode == (int)ServiceModeType.BWFS)
             {
                 // The ping timer exists only in Connector mode. Every other use of it checks for
                 // null.
@@ -392,7 +392,7 @@ namespace RENBEVIAMonitor
         /// </summary>
         private void SyncSettings()
         {
-            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.Connector))
+            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
             {
                 pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
@@ -404,7 +404,7 @@ namespace RENBEVIAMonitor
             Reconfigure(true, true);
             // do not ping the service hosts if settings are off
 
-            if (settings.ServiceMode == (int)ServiceModeType.Connector)
+            if (settings.ServiceMode == (int)ServiceModeType.BWFS)
             {
                 if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                 {
@@ -530,7 +530,7 @@ namespace RENBEVIAMonitor
                 startToolStripMenuItem.Visible = false;
             }
 
-            if (settings.ServiceMode == (int)ServiceModeType.Inline || settings.Enabled == false)
+            if (settings.ServiceMode == (int)ServiceModeType.BYF || settings.Enabled == false)
             {
                 changeServiceHostToolStripMenuItem.Visible = false;
                 rankServiceHostsToolStripMenuItem.Visible = false;
@@ -644,7 +644,7 @@ namespace RENBEVIAMonitor
         {
             try
             {
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.Connector))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -654,7 +654,7 @@ namespace RENBEVIAMonitor
                 SetPolicy();
 
                 // do not ping the service hosts if settings are off
-                if (settings.ServiceMode == (int)ServiceModeType.Connector)
+                if (settings.ServiceMode == (int)ServiceModeType.BWFS)
                 {
                     if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                     {
@@ -681,7 +681,7 @@ namespace RENBEVIAMonitor
         {
             try
             {
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.Connector))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -691,7 +691,7 @@ namespace RENBEVIAMonitor
                 SetPolicy();
 
                 // do not ping the service hosts if settings are off
-                if (settings.ServiceMode == (int)ServiceModeType.Connector)
+                if (settings.ServiceMode == (int)ServiceModeType.BWFS)
                 {
                     if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                     {
@@ -1049,7 +1049,7 @@ namespace RENBEVIAMonitor
 
                 // The ping timer is paused here and not rearmed. It stays paused until a later
                 // sync, settings change or connectivity check rearms it.
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.Connector))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -1068,7 +1068,7 @@ namespace RENBEVIAMonitor
                     return;
                 }
 
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.Connector))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -1141,7 +1141,7 @@ namespace RENBEVIAMonitor
         private void StartServiceTestPage(object obj)
         {
             // stop connector
-            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.Connector))
+            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
             {
                 pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
@@ -1149,7 +1149,7 @@ namespace RENBEVIAMonitor
             Reconfigure(true, true);
 
             // can the user change hosts, if so enable the service host timer
-            if (settings.ServiceMode == (int)ServiceModeType.Connector)
+            if (settings.ServiceMode == (int)ServiceModeType.BWFS)
             {
                 if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                 {
@@ -1464,7 +1464,7 @@ namespace RENBEVIAMonitor
 
                 if (tmp < (new TimeSpan(0, 0, 0)))
                 {
-                    if (settings.UserMode == UserModeType.User)
+                    if (settings.UserMode == UserModeType.Normal)
                     {
                         notifyIcon1.ShowBalloonTip(10, "Web Security Agent", "A spyware scan is over due, scan now?", ToolTipIcon.Info);
                     }
@@ -1508,7 +1508,7 @@ namespace RENBEVIAMonitor
             iconState.State = state;
 
             string sServiceType="";
-            if (settings.ServiceMode == (int)ServiceModeType.Inline)
+            if (settings.ServiceMode == (int)ServiceModeType.BYF)
             {
                 sServiceType = "Fabrikam Web Security Gateway";
             }

@@ -81,8 +81,16 @@ namespace RENBEVIA.Shared
         /// </summary>
         public static HttpWebResponse SendRequest(string url, int timeout, WebHeaderCollection headers, WebProxy proxy, out string response, out long responseTime)
         {
+            return SendRequest(url, null, timeout, headers, proxy, out response, out responseTime);
+        }
+
+        /// <summary>
+        /// As the GET above, but posts body as a form when it is not null.
+        /// </summary>
+        public static HttpWebResponse SendRequest(string url, string body, int timeout, WebHeaderCollection headers, WebProxy proxy, out string response, out long responseTime)
+        {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.Method = "GET";
+            request.Method = (body == null) ? "GET" : "POST";
             request.AllowAutoRedirect = false;
             if (timeout > 0)
             {
@@ -95,6 +103,16 @@ namespace RENBEVIA.Shared
                 request.Proxy = proxy;
 
             Stopwatch watch = Stopwatch.StartNew();
+            if (body != null)
+            {
+                byte[] data = Encoding.UTF8.GetBytes(body);
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.ContentLength = data.Length;
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                }
+            }
             HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse();
             responseTime = watch.ElapsedMilliseconds;
             using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
@@ -293,6 +311,50 @@ namespace RENBEVIA.Shared
         public static int GetWFPInstallationState()
         {
             return GetWFPController().IsWFPInstalled();
+        }
+
+        /// <summary>
+        /// The first IPv4 DNS server of a working network interface, or null while there is none.
+        /// </summary>
+        public static IPAddress GetDnsAdress()
+        {
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (nic.OperationalStatus != OperationalStatus.Up || nic.NetworkInterfaceType == NetworkInterfaceType.Loopback)
+                    continue;
+                foreach (IPAddress address in nic.GetIPProperties().DnsAddresses)
+                {
+                    if (address.AddressFamily == AddressFamily.InterNetwork)
+                        return address;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The IPv4 index of the interface that carries the default route: the first working one
+        /// with a gateway, or 0 when there is none.
+        /// </summary>
+        public static uint GetBestInterface()
+        {
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                IPInterfaceProperties properties = nic.GetIPProperties();
+                if (nic.OperationalStatus == OperationalStatus.Up && properties.GatewayAddresses.Count > 0)
+                    return (uint)properties.GetIPv4Properties().Index;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Asks the service control manager for the RENBEVIAService service.
+        /// </summary>
+        public static bool IsRENBEVIAServiceRunning()
+        {
+            using (ServiceController service = new ServiceController("RENBEVIAService"))
+            {
+                return service.Status == ServiceControllerStatus.Running;
+            }
         }
     }
 }
