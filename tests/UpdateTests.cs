@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using RENBEVIA.Shared;
 using RENBEVIAService;
@@ -156,6 +158,38 @@ namespace RENBEVIA.Tests
             {
                 Environment.CurrentDirectory = current;
             }
+        }
+
+        [Fact]
+        public void LaunchUpdaterStartsTheUpdaterWithTheMode()
+        {
+            RENBEVIAUtils.LaunchUpdater("AU");
+
+            // The updater, waiting on its message box that the pipe failed, is found by its command line.
+            string[] command = null;
+            for (int i = 0; i < 100 && command == null; i++)
+            {
+                Thread.Sleep(100);
+                foreach (Process process in Process.GetProcesses())
+                {
+                    string[] line;
+                    try
+                    {
+                        line = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0');
+                    }
+                    catch (IOException)
+                    {
+                        continue;
+                    }
+                    if (line.Any(part => part.EndsWith("updater.exe")))
+                    {
+                        command = line;
+                        process.Kill();
+                    }
+                }
+            }
+            Assert.NotNull(command);
+            Assert.Equal("AU", command[Array.FindIndex(command, part => part.EndsWith("updater.exe")) + 1]);
         }
     }
 }
