@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -15,6 +16,12 @@ namespace RENBEVIA.Tests
     internal sealed class ConfigurationTool : IDisposable
     {
         public readonly Main Form = new Main();
+
+        static ConfigurationTool()
+        {
+            // The installer makes the settings folder, which the settings tool watches.
+            Directory.CreateDirectory(RENBEVIAUtils.SettingsPath);
+        }
 
         public ConfigurationTool(string settingsText)
         {

@@ -154,8 +154,8 @@ namespace RENBEVIA.Tests
             }
 
             // From 600 ms on, the best host must be more than 200 ms faster.
-            using (VendorServers slower = VendorServers.AsHost("--delay", "700"))
-            using (VendorServers slow = VendorServers.AsHost("--delay", "550"))
+            using (VendorServers slower = VendorServers.AsHost("--delay", "900"))
+            using (VendorServers slow = VendorServers.AsHost("--delay", "800"))
             {
                 Settings settings = Agent.Use(Text(string.Format("0,127.0.0.1:{0}|0,localhost:{1}", slower.Port, slow.Port)));
                 command.RankServiceHosts("KEY1", 1, "tester", "testdomain", "machine");

@@ -15,6 +15,12 @@ namespace RENBEVIA.Tests
     {
         private readonly RENBEVIAMonitor.Main monitor = new RENBEVIAMonitor.Main();
 
+        static MonitorTests()
+        {
+            // The installer makes the settings folder, which the monitor watches.
+            Directory.CreateDirectory(RENBEVIAUtils.SettingsPath);
+        }
+
         private object Field(string name)
         {
             return typeof(RENBEVIAMonitor.Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor);

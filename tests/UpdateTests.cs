@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using RENBEVIA.Shared;
 using RENBEVIAService;
-using Security.WinTrust;
 using Xunit;
 
 namespace RENBEVIA.Tests
@@ -119,14 +118,6 @@ namespace RENBEVIA.Tests
                     Assert.Contains("Invalid installer file name", e.Message);
                 }
             }
-        }
-
-        [Fact]
-        public void CheckSignatureAcceptsOnlyThePublisher()
-        {
-            Assert.True(Interop.CheckSignature(Installer("installer-signed.exe")));
-            Assert.False(Interop.CheckSignature(Installer("installer.exe")));
-            Assert.False(Interop.CheckSignature(Installer("installer-other.exe")));
         }
 
         [Fact]

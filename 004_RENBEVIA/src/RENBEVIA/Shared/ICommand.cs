@@ -74,7 +74,7 @@ namespace RENBEVIA.Shared
     public enum OtherAppBehaviorType
     {
         /// <summary>
-        /// Without explicit values these take 0, 1 and 2 by position.
+        /// Without explicit values these take 0 to 3 by position.
         /// </summary>
         Forward80and443,
         DoNotFilter,
