@@ -86,6 +86,19 @@ namespace RENBEVIA.Tests
 
             Assert.DoesNotContain("SettingsVersion", settings);
             Assert.Contains("ServiceURL=a.example\r\n", Crypt.DecryptValue(settings));
+
+            // A settings file that cannot be read at first use is read again on the next call.
+            SettingsManager manager = new SettingsManager();
+            File.Move(RENBEVIAUtils.SettingsFile, RENBEVIAUtils.SettingsFile + ".moved");
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => manager.GetSettingsAsString(true));
+            }
+            finally
+            {
+                File.Move(RENBEVIAUtils.SettingsFile + ".moved", RENBEVIAUtils.SettingsFile);
+            }
+            Assert.Contains("ServiceURL=a.example\r\n", Crypt.DecryptValue(manager.GetSettingsAsString(true)));
         }
 
         [Fact]

@@ -87,6 +87,13 @@ namespace RENBEVIA.Tests
                 Assert.Contains("AU=1 SERVICE_URL=a.example SERVICE_PORT=8080 SERVICE_MODE=0 AUTH_KEY=KEY1", Update(out result));
                 Assert.Contains("GET /files/mu/installer-signed.exe", File.ReadAllText(VendorServers.Log));
             }
+
+            // An ordinary update after a major upgrade was offered gets the ordinary parameters.
+            using (Feed("1.0.0.1", "installer-signed.exe"))
+            {
+                Assert.Equal("1.0.0.1", command.IsUpdateAvailable("tester", "testdomain", "machine"));
+                Assert.Contains("REINSTALLMODE=vomus", Update(out result));
+            }
         }
 
         [Fact]
@@ -148,6 +155,25 @@ namespace RENBEVIA.Tests
             finally
             {
                 Environment.CurrentDirectory = current;
+            }
+        }
+
+        [Fact]
+        public void ServiceStartKeepsASetupConfigItCannotLoad()
+        {
+            Agent.Use(SettingsTests.Text);
+            string setup = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Service).Assembly.CodeBase).LocalPath), "setup.config");
+            File.WriteAllText(setup, "SettingsVersion=1\r\nFailOpen=true");
+            File.Move(RENBEVIAUtils.SettingsFile, RENBEVIAUtils.SettingsFile + ".moved");
+            try
+            {
+                Assert.Null(Xunit.Record.Exception(() => new Service().ServiceWorkerMethod()));
+                Assert.True(File.Exists(setup));
+            }
+            finally
+            {
+                File.Delete(setup);
+                File.Move(RENBEVIAUtils.SettingsFile + ".moved", RENBEVIAUtils.SettingsFile);
             }
         }
 

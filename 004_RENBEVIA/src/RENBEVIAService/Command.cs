@@ -58,6 +58,7 @@ namespace RENBEVIAService
             }
 
             logFileName = Path.GetTempPath() + logFileName;
+            backupLogFileName = Path.GetTempPath() + backupLogFileName;
             if (!File.Exists(logFileName))
                 return (new FileStream(logFileName, FileMode.Append));
 
@@ -336,6 +337,10 @@ namespace RENBEVIAService
                     settingManager.SetSettings(newSettingsString, encrypted);
                     mutexSaveSettings.ReleaseMutex();
                 }
+                else
+                {
+                    throw new Exception("Settings are locked by another process");
+                }
             }
             catch (Exception exp)
             {
@@ -405,7 +410,7 @@ namespace RENBEVIAService
             }
             catch (System.Exception e)
             {
-                WriteToLog("StartService: {0}" + e.Message, module);
+                WriteToLog(String.Format("StartService: {0}", e.Message), module);
                 throw new System.Exception(String.Format("StartService: {0}", e.Message), e);
             }
 

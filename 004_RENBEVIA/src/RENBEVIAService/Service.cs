@@ -197,13 +197,12 @@ namespace RENBEVIAService
                         set.SaveFlag = false;
                         command.WriteToLog("Save settings", moduleName);
                         set.Save(RENBEVIAUtils.SettingsFile);
+                        File.Delete(tempConfigFile);
                     }
                     catch (Exception ex)
                     {
                         command.WriteToLog("Failed save settings. " + ex.Message, moduleName);
                     }
-
-                    File.Delete(tempConfigFile);
 
                 }
 
@@ -293,6 +292,12 @@ namespace RENBEVIAService
                     host = null;
                 }
 
+            }
+            catch (Exception ex)
+            {
+                command.WriteToLog("Error starting service: " + ex.Message, moduleName);
+                Global.WriteEventLog(" - Error starting service. " + ex.Message);
+                Stop();
             }
 
         }

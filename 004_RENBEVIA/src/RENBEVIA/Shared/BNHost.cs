@@ -182,11 +182,10 @@ namespace RENBEVIA.Shared
         public static BNHosts randomizeHostRank(string[] hosts, int[] standardPorts)
         {
             List<BNHost> serviceHosts = new List<BNHost>();
+            Random rand = new Random();
 
             for (int iHostCount = 0; iHostCount < hosts.Length; iHostCount++)
             {
-                Random rand = new Random();
-
                 string host = hosts[iHostCount];
                 if (host == string.Empty) continue;
                 int timeMils = rand.Next(1000);
@@ -199,11 +198,10 @@ namespace RENBEVIA.Shared
         public static BNHosts randomizeHostRank(string[] hosts, int standardPort)
         {
             List<BNHost> serviceHosts = new List<BNHost>();
+            Random rand = new Random();
 
             for (int iHostCount = 0; iHostCount < hosts.Length; iHostCount++)
             {
-                Random rand = new Random();
-
                 string host = hosts[iHostCount];
                 if (host == string.Empty) continue;
                 int timeMils = rand.Next(1000);

@@ -83,16 +83,19 @@ namespace RENBEVIA.Shared
         {
             lock (this)
             {
+                FileStream fs = null;
                 try
                 {
                     // FileMode.Append creates the file if it is missing.
-                    FileStream fs = new
+                    fs = new
                      FileStream(System.IO.Path.GetTempPath() + this._logname, FileMode.Append);
                     AddText(fs, sb.ToString());
                     fs.Close();
                 }
                 catch (Exception)
                 {
+                    if (fs != null)
+                        fs.Close();
                     return;
                 }
             }

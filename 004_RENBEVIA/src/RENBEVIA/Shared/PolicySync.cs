@@ -84,7 +84,7 @@ namespace RENBEVIA.Shared
             catch (WebException wex)
             {
                 RENBEVIAUtils.WriteToTestLog(string.Format("Exception on ConfigSync: {0}, endpoint={1}, allowCompat={2}", wex, syncEndpoint, allowCompatMode), true);
-                if (syncEndpoint == "renbevia.internal" && allowCompatMode == 1) {
+                if (wex.Response == null && syncEndpoint == "renbevia.internal" && allowCompatMode == 1) {
                     RENBEVIAUtils.WriteToTestLog(string.Format("{0} - falling back", wex.Message), true);
                     // fallback to the fixed address
                     syncEndpoint = "203.0.113.1";

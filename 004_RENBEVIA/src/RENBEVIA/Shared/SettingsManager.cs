@@ -66,8 +66,8 @@ namespace RENBEVIA.Shared
             {
                 try
                 {
-                    // The new object is cached before Open, so a failed open leaves a half-built
-                    // instance that later calls return without retrying.
+                    // The new object is cached before Open, and a failed open drops it again, so
+                    // the next call tries the file again.
                     mySettings = new Settings();
                     mySettings.OSVersion = RENBEVIAUtils.GetOSVersionAsString();                                    
 
@@ -75,6 +75,7 @@ namespace RENBEVIA.Shared
                 }
                 catch ( Exception e )
                 {
+                    mySettings = null;
                     throw new Exception( "getSettings Failed!", e );
                 }
             }

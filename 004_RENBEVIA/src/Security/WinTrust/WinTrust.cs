@@ -121,7 +121,7 @@ namespace Security.WinTrust
             public WinTrustFileInfo(String _filePath)
             {
                 // The path is copied to COM task memory that this object owns; its finalizer is
-                // what releases it.
+                // what releases it, unless WinTrustData has taken the buffer over.
                 pszFilePath = Marshal.StringToCoTaskMemAuto(_filePath);
             }
 
@@ -150,6 +150,7 @@ namespace Security.WinTrust
                 // Passing INVALID_HANDLE_VALUE as the window handle asks WinVerifyTrust not to
                 // show any interactive UI.
                 WinVerifyTrustResult result = WinVerifyTrust(INVALID_HANDLE_VALUE, guidAction, wtd);
+                GC.KeepAlive(wtd);
                 
                 bool hr = (result == WinVerifyTrustResult.Success);
                 Console.WriteLine("VerifyEmbeddedSignature - result=" + result.ToString());
@@ -196,14 +197,16 @@ namespace Security.WinTrust
                     ProvFlags |= WinTrustDataProvFlags.DisableMD2andMD4;
                 }
                 WinTrustFileInfo wtfiData = new WinTrustFileInfo(_fileName);
-                // StructureToPtr copies the fields. The native copy points at the path buffer
-                // still owned by wtfiData.
+                // StructureToPtr copies the fields. The native copy points at wtfiData's path
+                // buffer, so that buffer is freed with the copy rather than by wtfiData.
                 this.FileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
                 Marshal.StructureToPtr(wtfiData, this.FileInfoPtr, false);
+                GC.SuppressFinalize(wtfiData);
             }
 
             ~WinTrustData()
             {
+                Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(this.FileInfoPtr, (int)Marshal.OffsetOf(typeof(WinTrustFileInfo), "pszFilePath")));
                 Marshal.FreeCoTaskMem(this.FileInfoPtr);
             }
         }
