@@ -1,4 +1,7 @@
+using System.IO;
+using System.Reflection;
 using RENBEVIA.Shared;
+using RENBEVIAConfiguration;
 using Xunit;
 
 namespace RENBEVIA.Tests
@@ -53,6 +56,20 @@ namespace RENBEVIA.Tests
                 Assert.False((bool)tool.Call("ValidateForm"));
 
                 Assert.Equal(new[] { language.GetString("ERROR_BLANK_HOST") }, boxes.Texts);
+            }
+        }
+
+        [Fact]
+        public void AFailedSaveKeepsWatchingTheSettings()
+        {
+            using (ConfigurationTool tool = new ConfigurationTool(Cloud))
+            using (MessageBoxes boxes = new MessageBoxes())
+            {
+                Assert.False((bool)tool.Call("SaveSettings"));
+
+                Assert.StartsWith(language.GetString("ERROR_SETTINGS_SAVED"), Assert.Single(boxes.Texts));
+                FieldInfo watcher = typeof(Main).GetField("settingsWatcher", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(((FileSystemWatcher)watcher.GetValue(tool.Form)).EnableRaisingEvents);
             }
         }
     }

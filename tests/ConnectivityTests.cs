@@ -162,6 +162,16 @@ namespace RENBEVIA.Tests
                 Assert.Equal(new[] { "localhost", "127.0.0.1" }, settings.ServiceURLs.GetHostnames());
                 Assert.Equal("127.0.0.1", settings.ServiceURL);
             }
+
+            // A host that answers "service unavailable" ranks last and is switched away from.
+            using (VendorServers unavailable = VendorServers.AsHost("--status", "503"))
+            using (VendorServers slow = VendorServers.AsHost("--delay", "400"))
+            {
+                Settings settings = Agent.Use(Text(string.Format("0,127.0.0.1:{0}|0,localhost:{1}", unavailable.Port, slow.Port)));
+                command.RankServiceHosts("KEY1", 1, "tester", "testdomain", "machine");
+                Assert.Equal(new[] { "localhost", "127.0.0.1" }, settings.ServiceURLs.GetHostnames());
+                Assert.Equal("localhost", settings.ServiceURL);
+            }
         }
 
         [Fact]

@@ -41,6 +41,13 @@ namespace RENBEVIA.Tests
             Assert.Equal(new[] { "a.example:8080", "b.example:3128" }, opened.ServiceURLs.GetHostsWithPort());
             Assert.Equal("10.1.*;192.168.5.7", opened.Bypass);
             Assert.False(opened.FailOpen);
+
+            // A plain-text file keeps the blank password the registry holds.
+            string blank = Agent.Use(Text).Password;
+            File.WriteAllText(path, Text);
+            opened = new Settings();
+            opened.Open(path, true);
+            Assert.Equal(blank, opened.Password);
         }
 
         [Fact]

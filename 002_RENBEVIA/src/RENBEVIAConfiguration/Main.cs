@@ -138,6 +138,7 @@ namespace RENBEVIAConfiguration
             }
             catch (Exception ex)
             {
+                settingsWatcher.EnableRaisingEvents = true;
                 this.Enabled = true;
                 ShowMessage(language.GetString("ERROR_SETTINGS_SAVED") + "\r\n" + ex.Message, MessageBoxIcon.Stop);
                 return false;
@@ -150,7 +151,13 @@ namespace RENBEVIAConfiguration
             bgArgs.Result = 0;
             bgArgs.IsWDInstalled = false;
             bgArgs.IsWDRunning = false;
-            bgdWorkerSaveSettings.RunWorkerAsync(bgArgs);
+            // A save made while the last one's watchdog work still runs leaves the watchdog to
+            // that work. A queued swap is done once, so later saves do not repeat it.
+            if (!bgdWorkerSaveSettings.IsBusy)
+            {
+                bgdWorkerSaveSettings.RunWorkerAsync(bgArgs);
+                swapLSPWFP = false;
+            }
 
             LoadSettings();
             textBoxAuthKey.Focus();
@@ -158,6 +165,7 @@ namespace RENBEVIAConfiguration
         }
         bool swapLSPWFP;
         bool isWFPInstalled;
+        bool closeWhenSaved;
         private IContainer components;
         private System.Windows.Forms.Label labelBypass;
         private System.Windows.Forms.Label lableServiceURL;
@@ -403,11 +411,18 @@ namespace RENBEVIAConfiguration
             catch (Exception ex)
             {
                 serviceMethods.WriteToLog(string.Format("Failed testing connection to {0}:{1},{2}", selectedHost, port, ex.Message), string.Empty);
+                ShowMessage(language.GetString("ERROR_UNEXPECTED_ERROR"), MessageBoxIcon.Exclamation);
             }
         }
 
         private void ShowMessage(string message, MessageBoxIcon icon)
         {
+            // The save worker shows its messages through the UI thread, which owns the form.
+            if (InvokeRequired)
+            {
+                Invoke(new Action<string, MessageBoxIcon>(ShowMessage), message, icon);
+                return;
+            }
             MessageBox.Show(this, message, "RENBEVIA Configuration", MessageBoxButtons.OK, icon);
         }
 
@@ -564,11 +579,19 @@ namespace RENBEVIAConfiguration
                 }
             }
 
+            // The watchdog work of a save is not cut off: the form closes once it completes.
+            if (!e.Cancel && bgdWorkerSaveSettings.IsBusy)
+            {
+                closeWhenSaved = true;
+                e.Cancel = true;
+            }
+
             try
             {
                 // Removing through a new delegate works because delegates compare equal by target
-                // and method.
-                settingsWatcher.Changed -= new FileSystemEventHandler(OnSettingsChangedEvent);
+                // and method. The form stays open when the close is cancelled, and keeps watching.
+                if (!e.Cancel)
+                    settingsWatcher.Changed -= new FileSystemEventHandler(OnSettingsChangedEvent);
             }
             catch
             {
@@ -763,9 +786,9 @@ namespace RENBEVIAConfiguration
 
         /// <summary>
         /// This runs on the worker thread after the settings are stored. Disabling tamper
-        /// protection wins over a swap. A swap stops the watchdog, changes the interception method
-        /// and starts it again. A watchdog that is not running is started unless disabling was
-        /// chosen.
+        /// protection wins over a swap. A swap stops a running watchdog, changes the interception
+        /// method and starts the watchdog unless disabling was chosen. A watchdog that is not
+        /// running is started unless disabling was chosen.
         /// </summary>
         private void bgdWorkerSaveSettings_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -785,10 +808,13 @@ namespace RENBEVIAConfiguration
                         ShowMessage(string.Format("Stopping Tamper Protection for you.{0}This can take a moment..", Environment.NewLine), MessageBoxIcon.Asterisk);
                         watchdogOpt = watchdog.Stop();
                     }
-                    else if (isWDRunning && bgArgs.SwapLSPWFP)
+                    else if (bgArgs.SwapLSPWFP)
                     {
-                        ShowMessage(string.Format("Stopping Tamper Protection for you.{0}This can take a moment..", Environment.NewLine), MessageBoxIcon.Asterisk);
-                        watchdogOpt = watchdog.Stop();
+                        if (isWDRunning)
+                        {
+                            ShowMessage(string.Format("Stopping Tamper Protection for you.{0}This can take a moment..", Environment.NewLine), MessageBoxIcon.Asterisk);
+                            watchdogOpt = watchdog.Stop();
+                        }
                         if (bgArgs.SwapLSPWFP)
                         {
                             // The swap goes in the opposite direction of the current state. If WFP
@@ -818,9 +844,12 @@ namespace RENBEVIAConfiguration
                             // reported false in every other case.
                             wfpInstalled = RENBEVIAUtils.GetWFPInstallationState();
                         }
-                        watchdogOpt = watchdog.Start();
+                        if (isWDRunning || !bgArgs.DisableWatchdog)
+                        {
+                            watchdogOpt = watchdog.Start();
+                        }
                     }
-                    else if (!isWDRunning && !disableWatchdog)
+                    else if (!isWDRunning && !bgArgs.DisableWatchdog)
                     {
                         watchdogOpt = watchdog.Start();
                     }
@@ -897,6 +926,10 @@ namespace RENBEVIAConfiguration
                 {
                     AutoClosingMessageBox.Show(message, "RENBEVIA Tamper Protection", MessageBoxIcon.Information, 3000);
                 }
+            }
+            if (closeWhenSaved)
+            {
+                Close();
             }
         }
 

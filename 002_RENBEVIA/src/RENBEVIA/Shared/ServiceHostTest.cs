@@ -65,7 +65,8 @@ namespace RENBEVIA.Shared
             proxy = new WebProxy( testHost, nPort );
             long responseTime = 0;
             WriteToTestLog( String.Format( "  SendRequest {0}, {1}", testPageUrl, proxy.Address ), false );
-            RENBEVIAUtils.SendRequest( testPageUrl, settings.ConnectionTimeOut, headerCollection, proxy, out response, out responseTime );
+            if ( RENBEVIAUtils.SendRequest( testPageUrl, settings.ConnectionTimeOut, headerCollection, proxy, out response, out responseTime ) == null )
+                throw new Exception( "Could not get response from test request" );
         }
 
         /// <summary>
@@ -191,8 +192,9 @@ namespace RENBEVIA.Shared
                         catch ( System.Net.WebException we )
                         {
                             var status = we.Status;
-                            // A timeout is scored as the full ConnectionTimeOut. ShouldSwitchHost
-                            // treats that exact value as a failed host.
+                            // A timeout, service unavailable or forbidden is scored as the full
+                            // ConnectionTimeOut. ShouldSwitchHost treats that exact value as a
+                            // failed host.
                             if ( status.Equals( WebExceptionStatus.Timeout ) )
                             {
                                 responseTime = settings.ConnectionTimeOut;
@@ -200,10 +202,12 @@ namespace RENBEVIA.Shared
                             }
                             else if ( we.Response is System.Net.HttpWebResponse && ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode.Equals( System.Net.HttpStatusCode.ServiceUnavailable ) )
                             {
+                                responseTime = settings.ConnectionTimeOut;
                                 WriteToTestLog( String.Format( "  Status={0},statusCode={1}", we.Status, ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode ), false );
                             }
                             else if ( we.Response is System.Net.HttpWebResponse && ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode.Equals( System.Net.HttpStatusCode.Forbidden ) )
                             {
+                                responseTime = settings.ConnectionTimeOut;
                                 WriteToTestLog( String.Format( "  Status={0},statusCode={1}", we.Status, ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode ), false );
                             }
                             else
@@ -272,10 +276,12 @@ namespace RENBEVIA.Shared
                         }
                         else if ( we.Response is System.Net.HttpWebResponse && ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode.Equals( System.Net.HttpStatusCode.ServiceUnavailable ) )
                         {
+                            responseTime = settings.ConnectionTimeOut;
                             WriteToTestLog( String.Format( "  Status={0},statusCode={1}", we.Status, ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode ), false );
                         }
                         else if ( we.Response is System.Net.HttpWebResponse && ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode.Equals( System.Net.HttpStatusCode.Forbidden ) )
                         {
+                            responseTime = settings.ConnectionTimeOut;
                             WriteToTestLog( String.Format( "  Status={0},statusCode={1}", we.Status, ( ( System.Net.HttpWebResponse ) we.Response ).StatusCode ), false );
                         }
                         else

@@ -302,6 +302,8 @@ namespace RENBEVIA.Shared
 
                 if (acquiredMutex)
                     this.remoteSetSettings(settings, token); //call our method
+                else
+                    throw new System.Exception("Settings are locked by another process");
 
                 return;
 
@@ -466,11 +468,11 @@ namespace RENBEVIA.Shared
         private Mutex mutexRENBEVIACheckConnectivity = null;
 
         /// <summary>
-        /// The result stays true when the lock times out, so a timeout reads as a successful test.
+        /// The result stays false when the lock times out, so a timeout reads as a failed test.
         /// </summary>
         public bool TestConnection(string host, int port, string user, string userDomain, string token)
         {
-            bool result = true;
+            bool result = false;
 
             bool acquiredMutex = false;
             try

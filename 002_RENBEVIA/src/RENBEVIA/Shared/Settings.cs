@@ -128,6 +128,10 @@ namespace RENBEVIA.Shared
                 {
                     throw new Exception("Unable to open settings file " + path + "\r\n" + ex.Message + ex.StackTrace, ex.InnerException);
                 }
+                if (sr != null)
+                {
+                    break;
+                }
             }
             return sr;
         }
@@ -176,6 +180,10 @@ namespace RENBEVIA.Shared
                         {
                             throw new Exception("Unable to open settings file " + path + "\r\n" + ex.Message + ex.StackTrace, ex.InnerException);
                         }
+                        if (sr != null)
+                        {
+                            break;
+                        }
                     }
                 }
 
@@ -211,14 +219,15 @@ namespace RENBEVIA.Shared
 
                 // In the old plain-text format each list field and the password were encrypted one
                 // by one, so they are decrypted here after loading. The password decrypted is the
-                // one just read from the registry.
+                // one just read from the registry; the blank placeholder was never encrypted.
                 if (oldRENBEVIAFormat)
                 {
                     this.applications = Crypt.DecryptValue(this.applications);
                     this.applicationBlocks = Crypt.DecryptValue(this.applicationBlocks);
                     this.exceptions = Crypt.DecryptValue(this.exceptions);
                     this.bypass = Crypt.DecryptValue(this.bypass);
-                    this.userInfo.Password = Crypt.DecryptValue(this.userInfo.Password);
+                    if (!this.userInfo.Password.Equals(BLANK_PASSWORD))
+                        this.userInfo.Password = Crypt.DecryptValue(this.userInfo.Password);
                     this.proxyExceptions = Crypt.DecryptValue(this.proxyExceptions);
                     saveFlag = true;
                 }
