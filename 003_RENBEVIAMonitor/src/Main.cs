@@ -16,8 +16,8 @@ namespace RENBEVIAMonitor
 {
     /// <summary>
     /// Hidden form that hosts the tray icon and menu. Network, watcher and timer events arrive on
-    /// other threads, and the watcher and address handlers marshal onto this form's thread with
-    /// Invoke.
+    /// other threads, and the watcher, address and availability handlers marshal onto this form's
+    /// thread with Invoke.
     /// </summary>
     public class Main : Form
     {
@@ -422,6 +422,21 @@ namespace RENBEVIAMonitor
 
         private void NetworkChange_NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
         {
+            // The event comes on a system thread; the menu and the tray icon are changed on the UI
+            // thread.
+            if (InvokeRequired)
+            {
+                try
+                {
+                    this.Invoke(new OnNetworkAvailabilityChangedHandler(NetworkChange_NetworkAvailabilityChanged), new object[2] { sender, e });
+                }
+                catch (System.Exception ex)
+                {
+                    serviceMethods.WriteToLog("Error in NetworkChange_NetworkAvailabilityChanged. " + ex.Message,"");
+                }
+                return;
+            }
+
             serviceMethods.WriteToLog("Network availability changed to " + e.IsAvailable.ToString(), "");
             System.Console.WriteLine("Network Available: " + e.IsAvailable.ToString());
             // During logoff or suspend a network-down event is ignored, so the icon is not
@@ -1226,14 +1241,19 @@ namespace RENBEVIAMonitor
 
                     serviceMethods.WriteToLog(String.Format("RENBEVIA Monitor is running as {0}", Environment.UserName), "");
 
-                    // Don't run as SYSTEM
-                    if (System.Security.Principal.WindowsIdentity.GetCurrent().Name.Equals(@"SYSTEM"))
+                    // Don't run as SYSTEM, whose name comes with its authority, as NT AUTHORITY\SYSTEM
+                    if (System.Security.Principal.WindowsIdentity.GetCurrent().Name.EndsWith(@"\SYSTEM"))
                     {
                         serviceMethods.WriteToLog("RENBEVIA Monitor is running as SYSTEM, Exit","");
                         Close();
                         return;
                     }
                     init();
+                }
+                else
+                {
+                    // A service that is not running yet is retried like one that cannot be reached.
+                    throw new Exception("RENBEVIA Service is not running");
                 }
             }
             catch (System.Exception)
