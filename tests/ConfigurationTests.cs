@@ -1,7 +1,5 @@
 using System.IO;
-using System.Reflection;
 using RENBEVIA.Shared;
-using RENBEVIAConfiguration;
 using Xunit;
 
 namespace RENBEVIA.Tests
@@ -68,8 +66,7 @@ namespace RENBEVIA.Tests
                 Assert.False((bool)tool.Call("SaveSettings"));
 
                 Assert.StartsWith(language.GetString("ERROR_SETTINGS_SAVED"), Assert.Single(boxes.Texts));
-                FieldInfo watcher = typeof(Main).GetField("settingsWatcher", BindingFlags.NonPublic | BindingFlags.Instance);
-                Assert.True(((FileSystemWatcher)watcher.GetValue(tool.Form)).EnableRaisingEvents);
+                Assert.True(((FileSystemWatcher)ConfigurationTool.Field("settingsWatcher").GetValue(tool.Form)).EnableRaisingEvents);
             }
         }
     }

@@ -45,7 +45,7 @@ namespace RENBEVIA.Tests
             Form.Dispose();
         }
 
-        private static FieldInfo Field(string name)
+        public static FieldInfo Field(string name)
         {
             return typeof(Main).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
         }
