@@ -111,7 +111,7 @@ namespace RENBEVIAConfiguration
             settings.AuthKey = textBoxAuthKey.Text;
             settings.Bypass = textBoxBypass.Text;
             settings.ServicePort = Convert.ToInt32(textBoxPort.Text);
-            if (settings.ServiceMode == 2)
+            if (settings.ServiceMode == ServiceModeType.BYF)
             {
                 settings.ServiceURL = textBoxHost.Text;
             }
@@ -258,8 +258,8 @@ namespace RENBEVIAConfiguration
 
             // In mode 2 the host is typed freely. A text box is created in the combo's cell, and
             // its TextChanged is wired here because the designer does not know it. textBoxHost
-            // exists only in this mode, so every use is guarded by ServiceMode == 2.
-            if (settings.ServiceMode == 2)
+            // exists only in this mode, so every use is guarded by ServiceMode == ServiceModeType.BYF.
+            if (settings.ServiceMode == ServiceModeType.BYF)
             {
                 textBoxHost = new TextBox();
                 textBoxHost.Size = comboBoxHost.Size;
@@ -348,7 +348,7 @@ namespace RENBEVIAConfiguration
                 textBoxAuthKey.Text = settings.AuthKey;
                 textBoxBypass.Text = settings.Bypass;
                 textBoxPort.Text = settings.ServicePort.ToString();
-                if (settings.ServiceMode == 2)
+                if (settings.ServiceMode == ServiceModeType.BYF)
                 {
                     // Mode 2 takes no auth key and no connection test. The other modes lock the
                     // port because it comes from the selected host.
@@ -389,7 +389,7 @@ namespace RENBEVIAConfiguration
         {
             string port = textBoxPort.Text;
             // In mode 1 a port of 8443 is tested as 8080. The saved port is unchanged.
-            if (settings.ServiceMode == 1 && port == "8443")
+            if (settings.ServiceMode == ServiceModeType.BWFS && port == "8443")
             {
                 port = "8080";
             }
@@ -429,7 +429,7 @@ namespace RENBEVIAConfiguration
         void testConnectionToolStripMenuItem_Click(object sender, EventArgs e)
         {
             string host = string.Empty;
-            if (settings.ServiceMode == 2)
+            if (settings.ServiceMode == ServiceModeType.BYF)
             {
                 host = textBoxHost.Text;
             }
@@ -471,7 +471,7 @@ namespace RENBEVIAConfiguration
         private bool ValidateForm()
         {
             string host = "";
-            if (settings.ServiceMode == 2)
+            if (settings.ServiceMode == ServiceModeType.BYF)
             {
                 textBoxHost.Text = textBoxHost.Text.ToString().Replace(" ", "");
                 host = textBoxHost.Text.ToString();
@@ -485,7 +485,7 @@ namespace RENBEVIAConfiguration
             textBoxBypass.Text = textBoxBypass.Text.ToString().Replace(" ", "");
             textBoxPort.Text = textBoxPort.Text.ToString().Replace(" ", "");
 
-            if (textBoxAuthKey.Text == string.Empty && settings.ServiceMode == 1)
+            if (textBoxAuthKey.Text == string.Empty && settings.ServiceMode == ServiceModeType.BWFS)
             {
                 ShowMessage(language.GetString("ERROR_BLANK_AUTH_KEY"), MessageBoxIcon.Exclamation);
                 return false;
@@ -640,7 +640,7 @@ namespace RENBEVIAConfiguration
                 }
                 else
                 {
-                    if (settings.ServiceMode == 2)
+                    if (settings.ServiceMode == ServiceModeType.BYF)
                     {
                         ShowMessage(language.GetString("ERROR_SYNC_BYF"), MessageBoxIcon.Exclamation);
                     }
@@ -664,7 +664,7 @@ namespace RENBEVIAConfiguration
                 {
                     ShowMessage(ex.Message, MessageBoxIcon.Asterisk);
                 }
-                else if (settings.ServiceMode == 2)
+                else if (settings.ServiceMode == ServiceModeType.BYF)
                 {
                     ShowMessage(language.GetString("ERROR_SYNC_BYF") + "\r\n" + ex.Message, MessageBoxIcon.Exclamation);
                 }

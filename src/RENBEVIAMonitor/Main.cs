@@ -124,7 +124,7 @@ namespace RENBEVIAMonitor
         /// </summary>
         private void cms_Opening(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (settings.ServiceMode == (int)ServiceModeType.BYF)
+            if (settings.ServiceMode == ServiceModeType.BYF)
             {
                 changeServiceHostToolStripMenuItem.Visible = false;
                 rankServiceHostsToolStripMenuItem.Enabled = false;
@@ -269,7 +269,7 @@ namespace RENBEVIAMonitor
 
               
 
-            if (settings.ServiceMode == (int)ServiceModeType.BWFS)
+            if (settings.ServiceMode == ServiceModeType.BWFS)
             {
                 // The ping timer exists only in Connector mode. Every other use of it checks for
                 // null.
@@ -392,7 +392,7 @@ namespace RENBEVIAMonitor
         /// </summary>
         private void SyncSettings()
         {
-            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
+            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == ServiceModeType.BWFS))
             {
                 pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
@@ -404,7 +404,7 @@ namespace RENBEVIAMonitor
             Reconfigure(true, true);
             // do not ping the service hosts if settings are off
 
-            if (settings.ServiceMode == (int)ServiceModeType.BWFS)
+            if (settings.ServiceMode == ServiceModeType.BWFS)
             {
                 if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                 {
@@ -545,7 +545,7 @@ namespace RENBEVIAMonitor
                 startToolStripMenuItem.Visible = false;
             }
 
-            if (settings.ServiceMode == (int)ServiceModeType.BYF || settings.Enabled == false)
+            if (settings.ServiceMode == ServiceModeType.BYF || settings.Enabled == false)
             {
                 changeServiceHostToolStripMenuItem.Visible = false;
                 rankServiceHostsToolStripMenuItem.Visible = false;
@@ -659,7 +659,7 @@ namespace RENBEVIAMonitor
         {
             try
             {
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -669,7 +669,7 @@ namespace RENBEVIAMonitor
                 SetPolicy();
 
                 // do not ping the service hosts if settings are off
-                if (settings.ServiceMode == (int)ServiceModeType.BWFS)
+                if (settings.ServiceMode == ServiceModeType.BWFS)
                 {
                     if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                     {
@@ -696,7 +696,7 @@ namespace RENBEVIAMonitor
         {
             try
             {
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -706,7 +706,7 @@ namespace RENBEVIAMonitor
                 SetPolicy();
 
                 // do not ping the service hosts if settings are off
-                if (settings.ServiceMode == (int)ServiceModeType.BWFS)
+                if (settings.ServiceMode == ServiceModeType.BWFS)
                 {
                     if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                     {
@@ -1064,7 +1064,7 @@ namespace RENBEVIAMonitor
 
                 // The ping timer is paused here and not rearmed. It stays paused until a later
                 // sync, settings change or connectivity check rearms it.
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -1083,7 +1083,7 @@ namespace RENBEVIAMonitor
                     return;
                 }
 
-                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
+                if ((pingServiceHostsTimer != null) && (settings.ServiceMode == ServiceModeType.BWFS))
                 {
                     pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
@@ -1156,7 +1156,7 @@ namespace RENBEVIAMonitor
         private void StartServiceTestPage(object obj)
         {
             // stop connector
-            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == (int)ServiceModeType.BWFS))
+            if ((pingServiceHostsTimer != null) && (settings.ServiceMode == ServiceModeType.BWFS))
             {
                 pingServiceHostsTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
@@ -1164,7 +1164,7 @@ namespace RENBEVIAMonitor
             Reconfigure(true, true);
 
             // can the user change hosts, if so enable the service host timer
-            if (settings.ServiceMode == (int)ServiceModeType.BWFS)
+            if (settings.ServiceMode == ServiceModeType.BWFS)
             {
                 if ((settings.AutoSelectHost != 0) || (settings.AllowChangeHost != 0))
                 {
@@ -1528,7 +1528,7 @@ namespace RENBEVIAMonitor
             iconState.State = state;
 
             string sServiceType="";
-            if (settings.ServiceMode == (int)ServiceModeType.BYF)
+            if (settings.ServiceMode == ServiceModeType.BYF)
             {
                 sServiceType = "Fabrikam Web Security Gateway";
             }

@@ -597,7 +597,7 @@ namespace RENBEVIAService
                     }
                     catch (Exception)
                     {
-                        if (settings.ServiceMode == (int)ServiceModeType.BWFS)
+                        if (settings.ServiceMode == ServiceModeType.BWFS)
                         {
                             WriteToLog(String.Format("Tried reaching service: {0}:{1}", settings.ServiceURL, settings.ServicePort), module);
                             if (Fallback(ref settings, user, domain))
@@ -609,7 +609,7 @@ namespace RENBEVIAService
                     }
 
                     // Note, do not do compatibility fallback here. Same logic found in PolicySync. 
-                    if ((testHostRequired) && (settings.ServiceMode == (int)ServiceModeType.BYF) && (ConnectionStatus != (int)CONNECTIVITY_POLICY_RESULTS.UPSTREAM_NEXTHOP_FOUND))
+                    if ((testHostRequired) && (settings.ServiceMode == ServiceModeType.BYF) && (ConnectionStatus != (int)CONNECTIVITY_POLICY_RESULTS.UPSTREAM_NEXTHOP_FOUND))
                         throw new Exception("2TestPage WSG");
 
                     // Execute config sync first if asked to do so. This would set user and domain.

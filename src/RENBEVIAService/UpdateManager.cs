@@ -128,7 +128,7 @@ namespace RENBEVIAService
 
             // Construct Header for BWFS
             WebHeaderCollection wHeaders = new WebHeaderCollection();
-            if (mySettings.ServiceMode == (int)ServiceModeType.BWFS)
+            if (mySettings.ServiceMode == ServiceModeType.BWFS)
             {
                 wHeaders.Add("x-obsavio-wf-authkey", mySettings.AuthKey);
             }
@@ -365,8 +365,8 @@ namespace RENBEVIAService
                                                                                                                                sQuote,
                                                                                                                                mySettings.ServiceURL,
                                                                                                                                mySettings.ServicePort,
-                                                                                                                               (mySettings.ServiceMode == (int)ServiceModeType.BYF) ? "1" : "0",
-                                                                                                                               (mySettings.ServiceMode == (int)ServiceModeType.BWFS) ? " AUTH_KEY=" + mySettings.AuthKey : string.Empty,
+                                                                                                                               (mySettings.ServiceMode == ServiceModeType.BYF) ? "1" : "0",
+                                                                                                                               (mySettings.ServiceMode == ServiceModeType.BWFS) ? " AUTH_KEY=" + mySettings.AuthKey : string.Empty,
                                                                                                                                (mySettings.DebugMode == (int)DebugModeType.On) ? " DEBUG=1" : string.Empty,
                                                                                                                                (mySettings.AllowRemove) ? " ALLOW_REMOVE=1" : "",
                                                                                                                                (mySettings.PLO) ? " PLO=1" : "",
@@ -456,7 +456,7 @@ namespace RENBEVIAService
 
                 url = "https://" + mySettings.UpdateEndpoint;
                 if (!string.IsNullOrEmpty(mySettings.UpdateEndpointOverride)
-                    && mySettings.ServiceMode == (int)ServiceModeType.BYF)
+                    && mySettings.ServiceMode == ServiceModeType.BYF)
                 {
                     Uri uriResult;
                     if (Uri.TryCreate("https://" + mySettings.UpdateEndpointOverride, UriKind.Absolute, out uriResult)
@@ -467,7 +467,7 @@ namespace RENBEVIAService
                     }
                 }
 
-                if (mySettings.ServiceMode == (int)ServiceModeType.BWFS)
+                if (mySettings.ServiceMode == ServiceModeType.BWFS)
                 {
                     // A URL already ending in .xml is used as is. Otherwise the feed file name
                     // depends on the mode, and only Cloud mode sends the auth key.

@@ -45,14 +45,14 @@ namespace RENBEVIA.Shared
             switch ( settings.ServiceMode )
             {
                 // Only modes 1 and 2 have a label; any other value is shown as Unknown.
-                case 1: modeString = "BWFS"; break;
-                case 2: modeString = "BYF"; break;
+                case ServiceModeType.BWFS: modeString = "BWFS"; break;
+                case ServiceModeType.BYF: modeString = "BYF"; break;
                 default: modeString = "Unknown"; break;
             }
             AddLineItem( "Service Mode", modeString );
 
             // The auth key is shown only in mode 1; every other mode shows the PLO flag instead.
-            if ( settings.ServiceMode == 1 )
+            if ( settings.ServiceMode == ServiceModeType.BWFS )
                 AddLineItem( "Auth Key", settings.AuthKey );
             else
                 AddLineItem( "Policy Lookup Only", settings.PLO.ToString() );

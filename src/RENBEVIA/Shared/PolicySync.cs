@@ -54,7 +54,7 @@ namespace RENBEVIA.Shared
             string proto = "https";
 
             headerCollection = RENBEVIAUtils.CreateHeaders(authKey, serviceMode, user, domain, machine, agent);
-            if (serviceMode == 1) // cloud
+            if (serviceMode == ServiceModeType.BWFS) // cloud
             {
                 // An empty cloud endpoint falls back to the default host.
                 if (syncEndpoint == "")

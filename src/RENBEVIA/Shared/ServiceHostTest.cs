@@ -48,7 +48,7 @@ namespace RENBEVIA.Shared
             String response = String.Empty;
             WebProxy proxy = null;
             System.Net.WebHeaderCollection headerCollection = new System.Net.WebHeaderCollection();
-            if ( settings.ServiceMode == 1 )
+            if ( settings.ServiceMode == ServiceModeType.BWFS )
                 headerCollection.Add( "x-barracuda-wf-authkey", settings.AuthKey );
             headerCollection.Add( "x-barracuda-wf-user", user );
             headerCollection.Add( "x-barracuda-wf-domain", domain );
@@ -163,7 +163,7 @@ namespace RENBEVIA.Shared
                 String response = String.Empty;
                 WebProxy proxy = null;
                 System.Net.WebHeaderCollection headerCollection = new System.Net.WebHeaderCollection();
-                if ( serviceMode == 1 )
+                if ( serviceMode == ServiceModeType.BWFS )
                     headerCollection.Add( "x-barracuda-wf-authkey", authKey );
                 headerCollection.Add( "x-barracuda-wf-user", user );
                 headerCollection.Add( "x-barracuda-wf-domain", domain );

@@ -428,7 +428,7 @@ namespace RENBEVIA.Shared
                                 }
                                 else
                                 {
-                                    if (serviceMode.Equals((int)ServiceModeType.BYF))
+                                    if (serviceMode.Equals(ServiceModeType.BYF))
                                     {
                                         CpuAutomaticControl = false;
                                     }
@@ -675,7 +675,7 @@ namespace RENBEVIA.Shared
                                 }
                                 else
                                 {
-                                    if (serviceMode.Equals((int)ServiceModeType.BYF))
+                                    if (serviceMode.Equals(ServiceModeType.BYF))
                                     {
                                         CpuAutomaticControl = false;
                                     }
