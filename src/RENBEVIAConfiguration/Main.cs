@@ -634,7 +634,7 @@ namespace RENBEVIAConfiguration
                 this.Enabled = true;
                 dirty = false;
                 // Only status 30 or 24 counts as a successful sync.
-                if (status == 30 || status == 24)
+                if (status == (int)CONNECTIVITY_POLICY_RESULTS.FAILCLOSE_POLICY || status == (int)CONNECTIVITY_POLICY_RESULTS.UPSTREAM_NEXTHOP_FOUND)
                 {
                     ShowMessage(language.GetString("MESSAGE_SYNC"), MessageBoxIcon.Asterisk);
                 }

@@ -257,7 +257,7 @@ namespace RENBEVIAMonitor
             }
             else
             {
-                SetIconStatus(30, true, false, string.Empty);
+                SetIconStatus(ConnectivityState.ENABLED, true, false, string.Empty);
             }
 
 
@@ -480,7 +480,7 @@ namespace RENBEVIAMonitor
 
                 synchronizeSettingsToolStripMenuItem.Enabled = false;
 
-                SetIconStatus(10, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                SetIconStatus(ConnectivityState.NO_NETWORK, (settings.UserMode != UserModeType.Silent), false, string.Empty);
             }
         }
         private void SystemEvents_SessionEnding(object sender, SessionEndingEventArgs e)
@@ -897,7 +897,7 @@ namespace RENBEVIAMonitor
             RENBEVIAIconState oldState = new RENBEVIAIconState(iconState);
             serviceMethods.WriteToLog("Reconfiguring RENBEVIA","");
 
-            SetIconStatus(0, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+            SetIconStatus(ConnectivityState.CONNECTING, (settings.UserMode != UserModeType.Silent), false, string.Empty);
             // The menu stays locked while the service check runs, so menu actions cannot start
             // mid-check. It is unlocked again at the end of this method.
             contextMenuStrip1.Enabled = false;
@@ -921,16 +921,16 @@ namespace RENBEVIAMonitor
                 switch (state)
                 {
                     case (int)RENBEVIAServiceState.FailedNetworkAvailability:
-                        SetIconStatus(10, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.NO_NETWORK, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         break;
                     case (int)RENBEVIAServiceState.ConnectorAllowAllByCM:
-                        SetIconStatus(26, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.ENABLED_DISABLED_CM, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         break;
                     case (int)RENBEVIAServiceState.ConnectorDisabledByCM:
-                        SetIconStatus(25, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.DISABLED_CM, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         break;
                     case (int)RENBEVIAServiceState.FailedAutenthication:
-                        SetIconStatus(10, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.NO_NETWORK, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         // The interface index is reset to 500 so the next address change that
                         // reports any other best interface triggers a Reconfigure again.
                         currentInterface = 500;
@@ -939,28 +939,28 @@ namespace RENBEVIAMonitor
                         retryConnectTimer = new System.Threading.Timer(RetryConnectExpired, null, settings.ConnectionRetryInterval, settings.ConnectionRetryInterval);
                         break;
                     case (int)RENBEVIAServiceState.NoServiceURLs:
-                        SetIconStatus(10, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.NO_NETWORK, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         currentInterface = 500;
                         retryConnectTimer = new System.Threading.Timer(RetryConnectExpired, null, settings.ConnectionRetryInterval, settings.ConnectionRetryInterval);
                         break;
                     case (int)RENBEVIAServiceState.InlineProxyOpen:
-                        SetIconStatus(24, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.DISABLED_INLINE, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         break;
                     case (int)RENBEVIAServiceState.ConnectorFailOpen:
-                        SetIconStatus(24, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.DISABLED_INLINE, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         break;
                     case (int)RENBEVIAServiceState.ConnectorFailOpenOOB:
-                        SetIconStatus(22, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.FAILING_OPEN, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         retryConnectTimer = new System.Threading.Timer(RetryConnectExpired, null, settings.ConnectionRetryInterval, settings.ConnectionRetryInterval);
                         break;
                     case (int)RENBEVIAServiceState.ConnectorFailCloseOOB:
-                        SetIconStatus(23, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.FAILING_CLOSED, (settings.UserMode != UserModeType.Silent), false, string.Empty);
                         retryConnectTimer = new System.Threading.Timer(RetryConnectExpired, null, settings.ConnectionRetryInterval, settings.ConnectionRetryInterval);
                         break;        
                     case (int)RENBEVIAServiceState.InlineChangesInSettings:
                         // Settings changed through check connectivity, reload it again to get new values
                         AfterSettingsChangedInConnectivityCheck();
-                        SetIconStatus(30, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.ENABLED, (settings.UserMode != UserModeType.Silent), false, string.Empty);
 
                         startToolStripMenuItem.Enabled = false;
                         stopServiceToolStripMenuItem.Enabled = true;
@@ -968,14 +968,14 @@ namespace RENBEVIAMonitor
 
                         break;
                     case (int)RENBEVIAServiceState.InlineProxyConnected:
-                        SetIconStatus(30, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.ENABLED, (settings.UserMode != UserModeType.Silent), false, string.Empty);
 
                         startToolStripMenuItem.Enabled = false;
                         stopServiceToolStripMenuItem.Enabled = true;
                         temporarilyDisableToolStripMenuItem.Enabled = true;
                         break;
                     case (int)RENBEVIAServiceState.ConnectorConnected:
-                        SetIconStatus(30, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                        SetIconStatus(ConnectivityState.ENABLED, (settings.UserMode != UserModeType.Silent), false, string.Empty);
 
                         startToolStripMenuItem.Enabled = false;
                         stopServiceToolStripMenuItem.Enabled = true;
@@ -1070,7 +1070,7 @@ namespace RENBEVIAMonitor
                 }
 
                 StopService(token);
-                SetIconStatus(20, (settings.UserMode != UserModeType.Silent), true, "You have manually disabled the Fabrikam Web Security Agent.");
+                SetIconStatus(ConnectivityState.DISABLED, (settings.UserMode != UserModeType.Silent), true, "You have manually disabled the Fabrikam Web Security Agent.");
             }
             else if (e.ClickedItem.Tag.ToString() == "tempdisable")
             {
@@ -1097,7 +1097,7 @@ namespace RENBEVIAMonitor
                     temporarilyDisableToolStripMenuItem.Enabled = false;
                     startToolStripMenuItem.Enabled = true;
                     stopServiceToolStripMenuItem.Enabled = false;
-                    SetIconStatus(20, (settings.UserMode != UserModeType.Silent), true, "You have temporarily disabled the Fabrikam Web Security Agent.");
+                    SetIconStatus(ConnectivityState.DISABLED, (settings.UserMode != UserModeType.Silent), true, "You have temporarily disabled the Fabrikam Web Security Agent.");
                 }
                 catch (Exception ex)
                 {
@@ -1296,7 +1296,7 @@ namespace RENBEVIAMonitor
                     retryConnectTimer.Dispose();
                 }
 
-                SetIconStatus(20, (settings.UserMode != UserModeType.Silent), false, string.Empty);
+                SetIconStatus(ConnectivityState.DISABLED, (settings.UserMode != UserModeType.Silent), false, string.Empty);
             }
             catch (Exception ex)
             {
