@@ -1449,8 +1449,8 @@ namespace RENBEVIAMonitor
             try
             {
                 string response;
-                long status;
-                RENBEVIAUtils.SendRequest(gUrl, gString, settings.ConnectionTimeOut, headers, proxy, out response, out status);
+                long responseTime;
+                RENBEVIAUtils.SendRequest(gUrl, gString, settings.ConnectionTimeOut, headers, proxy, out response, out responseTime);
             }
             catch (WebException WebEx)
             {

@@ -148,7 +148,7 @@ namespace RENBEVIAService
 
             // ServicePointManager applies this callback process-wide. It accepts a certificate
             // only when there are no SSL policy errors.
-            ServicePointManager.ServerCertificateValidationCallback += customXertificateValidation;
+            ServicePointManager.ServerCertificateValidationCallback += customCertificateValidation;
 
             // The signature check and the launch in InitInstaller use this same path.
             sLocalFile = Common.UserLocalAppDataFolder + sFileName;
@@ -239,7 +239,7 @@ namespace RENBEVIAService
             return results;
         }
 
-        private static bool customXertificateValidation(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors error)
+        private static bool customCertificateValidation(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors error)
         {
             if (error == SslPolicyErrors.None)
             {
@@ -447,7 +447,7 @@ namespace RENBEVIAService
                 currentState = UpdateState.FETCH_INFO;
 
                 string url = string.Empty;
-                long lBytesReceived;
+                long lResponseTime;
                 XmlDocument doc = new XmlDocument();
                 WebProxy proxy = null;
 
@@ -494,7 +494,7 @@ namespace RENBEVIAService
 
                 info = string.Empty;
                 
-                RENBEVIAUtils.SendRequest(url, 10000, wHeaders, proxy, out info, out lBytesReceived);
+                RENBEVIAUtils.SendRequest(url, 10000, wHeaders, proxy, out info, out lResponseTime);
 
                 doc.LoadXml(info);
                 string sActualVersion;

@@ -50,7 +50,7 @@ namespace RENBEVIA.Shared
             WebHeaderCollection headerCollection = null;
             string output = string.Empty;
             string url = string.Empty;
-            long status = 0;
+            long responseTime = 0;
             string proto = "https";
 
             headerCollection = RENBEVIAUtils.CreateHeaders(authKey, serviceMode, user, domain, machine, agent);
@@ -79,7 +79,7 @@ namespace RENBEVIA.Shared
             // 403. Every other error is rethrown with only its message.
             try
             {
-                RENBEVIAUtils.SendRequest(url, nSyncConnectionTimeOut, headerCollection, mywebproxy, out output, out status);
+                RENBEVIAUtils.SendRequest(url, nSyncConnectionTimeOut, headerCollection, mywebproxy, out output, out responseTime);
             }
             catch (WebException wex)
             {
@@ -120,7 +120,7 @@ namespace RENBEVIA.Shared
                 }
                 // A failure of the retry is also rethrown with only its message.
                 try {
-                    RENBEVIAUtils.SendRequest(url, nSyncConnectionTimeOut, headerCollection, mywebproxy, out output, out status);
+                    RENBEVIAUtils.SendRequest(url, nSyncConnectionTimeOut, headerCollection, mywebproxy, out output, out responseTime);
                 } catch (Exception exc) {
                     throw new Exception(exc.Message);
                 }
