@@ -473,17 +473,17 @@ namespace RENBEVIAConfiguration
             string host = "";
             if (settings.ServiceMode == ServiceModeType.BYF)
             {
-                textBoxHost.Text = textBoxHost.Text.ToString().Replace(" ", "");
-                host = textBoxHost.Text.ToString();
+                textBoxHost.Text = textBoxHost.Text.Replace(" ", "");
+                host = textBoxHost.Text;
             }
             else
             {
                 host = comboBoxHost.SelectedItem.ToString();
                 comboBoxHost.SelectedItem = host.Replace(" ", "");
             }
-            textBoxAuthKey.Text = textBoxAuthKey.Text.ToString().Replace(" ", "");
-            textBoxBypass.Text = textBoxBypass.Text.ToString().Replace(" ", "");
-            textBoxPort.Text = textBoxPort.Text.ToString().Replace(" ", "");
+            textBoxAuthKey.Text = textBoxAuthKey.Text.Replace(" ", "");
+            textBoxBypass.Text = textBoxBypass.Text.Replace(" ", "");
+            textBoxPort.Text = textBoxPort.Text.Replace(" ", "");
 
             if (textBoxAuthKey.Text == string.Empty && settings.ServiceMode == ServiceModeType.BWFS)
             {
@@ -892,7 +892,6 @@ namespace RENBEVIAConfiguration
         private void bgdWorkerSaveSettings_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             BackgroundArgs bgArgs = e.Result as BackgroundArgs;
-            bool isWFPInstalled = bgArgs.IsWFPInstalled;
             bool isWDInstalled = bgArgs.IsWDInstalled;
             bool isWDRunning = bgArgs.IsWDRunning;
             bool disableWatchdog = bgArgs.DisableWatchdog;

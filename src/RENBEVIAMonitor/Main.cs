@@ -9,7 +9,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using System.Net.NetworkInformation;
 using RENBEVIA.Shared;
 
 namespace RENBEVIAMonitor
@@ -1144,12 +1143,12 @@ namespace RENBEVIAMonitor
             try
             {
                 serviceMethods.SetHost(host.hostName, host.port, System.Environment.UserName, System.Environment.UserDomainName);
-                serviceMethods.WriteToLog("User changed Service Host. New Host: " + host.hostName, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                serviceMethods.WriteToLog("User changed Service Host. New Host: " + host.hostName, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name);
             }
             catch (Exception ex)
             {
                 ShowMessage("Cannot change host\r\n" + ex.Message, MessageBoxIcon.Error);
-                serviceMethods.WriteToLog("Error changing host: " + ex.Message, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                serviceMethods.WriteToLog("Error changing host: " + ex.Message, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name);
             }
         }
 

@@ -130,7 +130,7 @@ namespace RENBEVIAService
 
         void Sync(string authKey, int serviceMode, string user, string domain, string machine)
         {
-            string module = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
+            string module = Assembly.GetExecutingAssembly().ManifestModule.Name;
             WriteToLog("Perform sync for user " + user, module);
 
             try
@@ -206,7 +206,6 @@ namespace RENBEVIAService
             // Get current settings to access connection timeout.
             Settings settings = SettingsManager.GetInstance().GetSettings();
             ServiceHostTest hostTest = new ServiceHostTest();
-            string backupHostList = string.Empty;
             hostTest.Fallback(user, domain, ref settings, out newHost);
         }
 
@@ -235,10 +234,10 @@ namespace RENBEVIAService
                 }
                 debuglog += "}";
                 if (settings.DebugMode == 1)
-                    WriteToStatsLog(debuglog, Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                    WriteToStatsLog(debuglog, Assembly.GetExecutingAssembly().ManifestModule.Name);
 
                 SaveSettings(settings.GetSettingsString(), false);
-                WriteToLog("Service Host: " + settings.ServiceURL, Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                WriteToLog("Service Host: " + settings.ServiceURL, Assembly.GetExecutingAssembly().ManifestModule.Name);
             }
             catch (Exception)
             {
@@ -250,7 +249,7 @@ namespace RENBEVIAService
         {
             string version = string.Empty;
 
-            WriteToLog("IsUpdateAvailable", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+            WriteToLog("IsUpdateAvailable", Assembly.GetExecutingAssembly().ManifestModule.Name);
 
             try
             {
@@ -265,7 +264,7 @@ namespace RENBEVIAService
             }
             catch (Exception ex)
             {
-                WriteToLog(String.Format("UpdateCheck failed: {0}", ex.Message), Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                WriteToLog(String.Format("UpdateCheck failed: {0}", ex.Message), Assembly.GetExecutingAssembly().ManifestModule.Name);
             }
 
             return version;
@@ -319,7 +318,7 @@ namespace RENBEVIAService
 
         void SaveSettings(string newSettingsString, bool encrypted)
         {
-            string module = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
+            string module = Assembly.GetExecutingAssembly().ManifestModule.Name;
 
             WriteToLog("Saving settings", module);
             bool hasMutex = false;
@@ -387,7 +386,7 @@ namespace RENBEVIAService
 
         public void StartService()
         {
-            string module = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
+            string module = Assembly.GetExecutingAssembly().ManifestModule.Name;
             WriteToLog("Forward to service", module);
             try
             {
@@ -474,7 +473,7 @@ namespace RENBEVIAService
 
             if (Global.CpuMonitor_sInstance != null)
             {
-                WriteToLog("Stop Diagnostics", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                WriteToLog("Stop Diagnostics", Assembly.GetExecutingAssembly().ManifestModule.Name);
                 Global.CpuMonitor_sInstance.Stop();
                 Global.CpuMonitor_sInstance = null;
             }
@@ -499,7 +498,7 @@ namespace RENBEVIAService
         public int CheckConnectivity(string user, string domain, bool bExecuteSync)
         {
             ConnectionStatus = (int)CONNECTIVITY_POLICY_RESULTS.FAILCLOSE_POLICY;
-            string module = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
+            string module = Assembly.GetExecutingAssembly().ManifestModule.Name;
             bool testHostRequired = true;
             bool fallbackUsed = false;
             WriteToLog("Check Connectivity", module);
@@ -589,7 +588,7 @@ namespace RENBEVIAService
                         if (response == null)
                             throw new Exception("Could not get response from test request");
 
-                        if (strResponse.ToString().Contains("Obsavio RENBEVIA Error"))
+                        if (strResponse.Contains("Obsavio RENBEVIA Error"))
                             throw new Exception();
 
                         testHostRequired = false;
@@ -694,7 +693,7 @@ namespace RENBEVIAService
         // Set host to use
         public void SetHost(string hostname, int port, string user, string domain)
         {
-            string module = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
+            string module = Assembly.GetExecutingAssembly().ManifestModule.Name;
 
             // Get current settings.
             Settings settings = SettingsManager.GetInstance().GetSettings();
@@ -749,8 +748,7 @@ namespace RENBEVIAService
 
         bool Fallback(ref Settings settings, string user, string domain)
         {
-            string module = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
-            ServiceHostTest hostTest = new ServiceHostTest();
+            string module = Assembly.GetExecutingAssembly().ManifestModule.Name;
             string newHost = string.Empty;
             try
             {
@@ -793,8 +791,6 @@ namespace RENBEVIAService
         // Client validation.
         public bool IsTokenValid(string token)
         {
-            string exceptionMessage = string.Empty;
-
             // Switch from disabled password to blank password.
             if (token.Equals(string.Empty))
             {
@@ -804,7 +800,7 @@ namespace RENBEVIAService
             Settings settings = SettingsManager.GetInstance().GetSettings();
             if (!RENBEVIAUtils.CheckStringMaximumLength(MAX_PASSWORD_LENGTH, token, Encoding.Default))
             {
-                WriteToLog("Error token exceeded length", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                WriteToLog("Error token exceeded length", Assembly.GetExecutingAssembly().ManifestModule.Name);
                 return false;
             }
             string tokenToCompare = settings.HasPasswordHash ? RENBEVIAUtils.GetPasswordHash(token) : token;
@@ -814,7 +810,7 @@ namespace RENBEVIAService
 
         void disablePCProxy()
         {
-            string module = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
+            string module = Assembly.GetExecutingAssembly().ManifestModule.Name;
             WriteToLog("Bypass service", module);
 
             try
@@ -840,7 +836,7 @@ namespace RENBEVIAService
                 throw new UnauthorizedAccessException("Illegal call to RENBEVIA TempDisable (policy)");
             }
 
-            WriteToLog("Temporarily Disable Service", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+            WriteToLog("Temporarily Disable Service", Assembly.GetExecutingAssembly().ManifestModule.Name);
             try
             {
                 disablePCProxy();
@@ -859,7 +855,7 @@ namespace RENBEVIAService
         void TempDisabledExpired(object state)
         {
             tempDisableTimer.Dispose();
-            WriteToLog("Temporary Disabled Time is up, ready to restart service", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+            WriteToLog("Temporary Disabled Time is up, ready to restart service", Assembly.GetExecutingAssembly().ManifestModule.Name);
 
             // This will force check connectivity by main application.
             Settings settings = SettingsManager.GetInstance().GetSettings();
@@ -890,7 +886,7 @@ namespace RENBEVIAService
         {
             try
             {
-                WriteToLog("Restarting RENBEVIA Service", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                WriteToLog("Restarting RENBEVIA Service", Assembly.GetExecutingAssembly().ManifestModule.Name);
 
                 // 30 second timeout
                 TimeSpan timeout = TimeSpan.FromMilliseconds(30000);
@@ -900,22 +896,22 @@ namespace RENBEVIAService
 
                 if (sc.Status == ServiceControllerStatus.Running)
                 {
-                    WriteToLog("ObsavioRENBEVIA service is running, stop it", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                    WriteToLog("ObsavioRENBEVIA service is running, stop it", Assembly.GetExecutingAssembly().ManifestModule.Name);
                     try
                     {
                         RENBEVIA.Shared.PCProxy.GetDataController().StopProcess();
                         sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                        WriteToLog("Service stopped", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                        WriteToLog("Service stopped", Assembly.GetExecutingAssembly().ManifestModule.Name);
                     }
                     catch (System.Exception e)
                     {
-                        WriteToLog("Error stopping ObsavioRENBEVIA service: " + e.Message, Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                        WriteToLog("Error stopping ObsavioRENBEVIA service: " + e.Message, Assembly.GetExecutingAssembly().ManifestModule.Name);
                     }
                 }
 
                 if (sc.Status == ServiceControllerStatus.Stopped)
                 {
-                    WriteToLog("Starting ObsavioRENBEVIA service", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                    WriteToLog("Starting ObsavioRENBEVIA service", Assembly.GetExecutingAssembly().ManifestModule.Name);
                     try
                     {
                         sc.Start();
@@ -925,15 +921,15 @@ namespace RENBEVIAService
                     }
                     catch (System.Exception e)
                     {
-                        WriteToLog("Unable to start ObsavioRENBEVIA service: " + e.Message, Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                        WriteToLog("Unable to start ObsavioRENBEVIA service: " + e.Message, Assembly.GetExecutingAssembly().ManifestModule.Name);
                     }
                 }
                 else
                 {
-                    WriteToLog("Service is not stopped so unable to start: Service status is "+ sc.Status.ToString(), Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                    WriteToLog("Service is not stopped so unable to start: Service status is "+ sc.Status.ToString(), Assembly.GetExecutingAssembly().ManifestModule.Name);
                 }
 
-                WriteToLog("Restart RENBEVIA Service Complete", Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                WriteToLog("Restart RENBEVIA Service Complete", Assembly.GetExecutingAssembly().ManifestModule.Name);
             }
             catch (System.Exception e)
             {
@@ -960,7 +956,7 @@ namespace RENBEVIAService
             Global.CpuMonitor_sInstance.detailedUpdate = false;
             Global.CpuMonitor_sInstance.trackOnlyObsavioRENBEVIA = true;
 
-            WriteToLog("Start Diagnostics: " + settings.CpuTimeAboveThreshold + "s, " + settings.CpuLoadPercentRestart + "%r, " + Global.CpuMonitor_sInstance.timer_getUsage_interval / 1000 + "s, " + Global.CpuMonitor_sInstance.sampling_time / 60000 + "m, " + Global.CpuMonitor_sInstance.detailedUpdate, Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+            WriteToLog("Start Diagnostics: " + settings.CpuTimeAboveThreshold + "s, " + settings.CpuLoadPercentRestart + "%r, " + Global.CpuMonitor_sInstance.timer_getUsage_interval / 1000 + "s, " + Global.CpuMonitor_sInstance.sampling_time / 60000 + "m, " + Global.CpuMonitor_sInstance.detailedUpdate, Assembly.GetExecutingAssembly().ManifestModule.Name);
 
             try
             {

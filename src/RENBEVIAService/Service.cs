@@ -94,7 +94,7 @@ namespace RENBEVIAService
                 appDir = appDir.Replace(@"file:\", "").Replace(@"file:", "");
 
                 string tempConfigFile = Path.Combine(appDir, "setup.config");
-                moduleName = Assembly.GetExecutingAssembly().ManifestModule.Name.ToString();
+                moduleName = Assembly.GetExecutingAssembly().ManifestModule.Name;
 
                 if (host != null)
                 {
@@ -175,9 +175,9 @@ namespace RENBEVIAService
                         {
                             string pair = sr.ReadLine();
                             string[] keyValuePair = pair.Split("=".ToCharArray());
-                            if (keyValuePair[0].ToString() == "AllowRemove")
+                            if (keyValuePair[0] == "AllowRemove")
                             {
-                                set.AllowRemove = Convert.ToBoolean(Convert.ToInt16(keyValuePair[1].ToString()));
+                                set.AllowRemove = Convert.ToBoolean(Convert.ToInt16(keyValuePair[1]));
                             }
                         }
                         sr.Close();

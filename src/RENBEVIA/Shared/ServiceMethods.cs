@@ -812,7 +812,7 @@ namespace RENBEVIA.Shared
 
                 // The module argument is not forwarded. The name of the executing assembly's
                 // manifest module is sent instead.
-                proxy.WriteToLog(str, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                proxy.WriteToLog(str, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name);
 
                 channelFactory.Close();
 
@@ -838,7 +838,7 @@ namespace RENBEVIA.Shared
 
                 // As in remoteWriteToLog, the caller's module is replaced by the manifest module
                 // name.
-                proxy.WriteToEventsLog(str, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name.ToString());
+                proxy.WriteToEventsLog(str, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name);
 
                 channelFactory.Close();
 

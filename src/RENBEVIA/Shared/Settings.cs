@@ -148,7 +148,7 @@ namespace RENBEVIA.Shared
             try
             {
                 //path contains setup.config indicating newly installed and to read setup.config unencrypted
-                if (path.ToString().Contains("setup.config"))
+                if (path.Contains("setup.config"))
                 {
                     sr = OpenFile(path);
                     if (sr != null)
