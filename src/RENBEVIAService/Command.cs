@@ -233,7 +233,7 @@ namespace RENBEVIAService
                     debuglog += " ";
                 }
                 debuglog += "}";
-                if (settings.DebugMode == 1)
+                if (settings.DebugMode == (int)DebugModeType.On)
                     WriteToStatsLog(debuglog, Assembly.GetExecutingAssembly().ManifestModule.Name);
 
                 SaveSettings(settings.GetSettingsString(), false);
